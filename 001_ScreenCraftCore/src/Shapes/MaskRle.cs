@@ -137,7 +137,7 @@ public sealed class MaskRle
         // PreserveTransparent flattens outside pixels to an opaque background; other modes clear
         // them to fully transparent black.
         uint outsideColor = mode == MaskMode.PreserveTransparent ? backgroundBgra : 0u;
-        Span<uint> words = MemoryMarshal.Cast<byte, uint>(frame.Data);
+        Span<uint> words = MemoryMarshal.Cast<byte, uint>(frame.Data.AsSpan());
         // Stride is in bytes; the frame is read as 32-bit BGRA words, so it is divided by 4.
         int stridePixels = frame.Stride / 4;
 

@@ -465,7 +465,7 @@ public sealed class MainViewModel : ViewModelBase, IAsyncDisposable
                 return;
             }
 
-            Settings.Audio.Mode = value ? AudioMixMode.SeparateTracks : AudioMixMode.MixedTrack;
+            Settings.Audio.Mode = value ? AudioMixMode.SeparateTracks : AudioMixMode.Mixed;
             Raise(nameof(SeparateAudioTracks));
             Raise(nameof(AudioSummary));
         }
@@ -499,7 +499,7 @@ public sealed class MainViewModel : ViewModelBase, IAsyncDisposable
 
     /// <summary>
     /// The mix mode is derived from the two flags. When both are on, an existing SeparateTracks
-    /// choice is kept, and otherwise the mode becomes MixedTrack.
+    /// choice is kept, and otherwise the mode becomes Mixed.
     /// </summary>
     private void ApplyAudioMode(bool mic, bool system)
     {
@@ -508,7 +508,7 @@ public sealed class MainViewModel : ViewModelBase, IAsyncDisposable
         {
             (true, true) => Settings.Audio.Mode == AudioMixMode.SeparateTracks
                 ? AudioMixMode.SeparateTracks
-                : AudioMixMode.MixedTrack,
+                : AudioMixMode.Mixed,
             (true, false) => AudioMixMode.MicOnly,
             (false, true) => AudioMixMode.SystemOnly,
             _ => AudioMixMode.None,
@@ -1197,7 +1197,7 @@ public sealed class MainViewModel : ViewModelBase, IAsyncDisposable
                     await Task.Delay(250, cts.Token);
                 }
 
-                PreviewResult result = PreviewService.Capture(options, maxEdge: 1100);
+                PreviewResult result = PreviewService.Capture(options, maxWidth: 1100);
                 BitmapSource bitmap = WpfImaging.ToBitmapSource(result.Frame);
 
                 // This check runs after the capture and before dispatching. Moving it earlier
@@ -1574,7 +1574,7 @@ public sealed class MainViewModel : ViewModelBase, IAsyncDisposable
     /// States where the controller owns the capture pipeline; preview and webcam stay off during
     /// them.
     /// </summary>
-    private bool IsBusyState => _controller.State is RecorderState.Initializing or RecorderState.Stopping or RecorderState.Post;
+    private bool IsBusyState => _controller.State is RecorderState.Preparing or RecorderState.Finalizing or RecorderState.PostProcessing;
 
     public bool IsBusy
     {
@@ -1604,7 +1604,7 @@ public sealed class MainViewModel : ViewModelBase, IAsyncDisposable
     {
         RecorderState.Recording => "recording",
         RecorderState.Paused => "paused",
-        RecorderState.Initializing or RecorderState.Stopping or RecorderState.Post => "busy",
+        RecorderState.Preparing or RecorderState.Finalizing or RecorderState.PostProcessing => "busy",
         RecorderState.Failed => "error",
         _ => CanStart ? "ready" : "idle",
     };
@@ -1612,7 +1612,7 @@ public sealed class MainViewModel : ViewModelBase, IAsyncDisposable
     public string StatusDetail => _controller.State switch
     {
         RecorderState.Recording or RecorderState.Paused => StatsText,
-        RecorderState.Post => PostProgressText,
+        RecorderState.PostProcessing => PostProgressText,
         RecorderState.Failed => "Lihat catatan untuk detailnya",
         _ => CanStart
             ? (_hadRecording && _lastLagged == 0 ? "Target siap · tidak ada frame tertinggal" : "Target siap")
@@ -1998,11 +1998,11 @@ public sealed class MainViewModel : ViewModelBase, IAsyncDisposable
         {
             StatusText = e.State switch
             {
-                RecorderState.Initializing => "Menyiapkan...",
+                RecorderState.Preparing => "Menyiapkan...",
                 RecorderState.Recording => "Merekam",
                 RecorderState.Paused => "Dijeda",
-                RecorderState.Stopping => "Menyelesaikan file...",
-                RecorderState.Post => "Memproses WebM transparan...",
+                RecorderState.Finalizing => "Menyelesaikan file...",
+                RecorderState.PostProcessing => "Memproses WebM transparan...",
                 RecorderState.Failed => "Gagal merekam",
                 _ => "Siap",
             };
@@ -2012,13 +2012,13 @@ public sealed class MainViewModel : ViewModelBase, IAsyncDisposable
                 AddWarningOnce(e.Message);
             }
 
-            if (e.State == RecorderState.Stopping)
+            if (e.State == RecorderState.Finalizing)
             {
                 ProcessingText = "Menyelesaikan file video...";
                 ProcessingIndeterminate = true;
                 ProcessingFraction = 0;
             }
-            else if (e.State == RecorderState.Post)
+            else if (e.State == RecorderState.PostProcessing)
             {
                 ProcessingText = "Memproses video...";
                 ProcessingIndeterminate = true;

@@ -67,15 +67,15 @@ public partial class AreaInfoWindow : Window
         _shapeBounds = shape.Bounds;
         _monitor = monitor;
 
-        // Freehand shapes have no typed size, so the size boxes stay read-only for them even when
+        // Freeform shapes have no typed size, so the size boxes stay read-only for them even when
         // the tools are editable.
-        _editable = editable && shape.Kind != ShapeKind.Freehand;
+        _editable = editable && shape.Kind != ShapeKind.Freeform;
 
         string kind = shape.Kind switch
         {
-            ShapeKind.RoundedRect => "Kotak rounded",
+            ShapeKind.Rectangle => "Kotak rounded",
             ShapeKind.Ellipse => "Elips / bulat",
-            ShapeKind.Freehand => "Bentuk bebas",
+            ShapeKind.Freeform => "Bentuk bebas",
             _ => "Area",
         };
         SetText(KindText, kind);
@@ -96,7 +96,7 @@ public partial class AreaInfoWindow : Window
         WidthBox.IsReadOnly = HeightBox.IsReadOnly = !_editable;
         WidthBox.ToolTip = HeightBox.ToolTip = _editable
             ? "Ketik ukuran baru lalu tekan Enter"
-            : shape.Kind == ShapeKind.Freehand
+            : shape.Kind == ShapeKind.Freeform
                 ? "Ukuran bentuk bebas tidak bisa diketik; gambar ulang areanya"
                 : "Ukuran tidak bisa diubah saat merekam";
 

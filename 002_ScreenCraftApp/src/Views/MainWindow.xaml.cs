@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using ScreenCraft.App.Services;
 using ScreenCraft.App.ViewModels;
@@ -45,7 +46,7 @@ public partial class MainWindow : Window
     // (toolbox dimunculkan ulang) maupun saat area dipilih dengan hotkey
     // screenshot/rekam.
     private bool _areaDismissed;
-    // Layar proses/upload: tampil selama pasca-pemrosesan & unggah berjalan.
+    // Layar proses: tampil selama pasca-pemrosesan berjalan.
     private ProcessingWindow? _processing;
     /// <summary>
     /// Set only while HideAreaFrameForCaptureAsync has the frame hidden; it blocks re-hiding and
@@ -191,18 +192,17 @@ public partial class MainWindow : Window
                         }
                     }
                     break;
-                case RecorderState.Stopping:
-                    // Stopping hides the frame early so it is not in the final captured frames;
-                    // Idle or Error shows it again.
+                case RecorderState.Finalizing:
+                    // Finalizing hides the frame early so it is not in the final captured frames;
+                    // Idle or Failed shows it again.
                     _ = HideAreaFrameForCaptureAsync(); // frame tidak ikut direkam
                     break;
-                case RecorderState.Processing:
-                case RecorderState.Uploading:
+                case RecorderState.PostProcessing:
                     ShowProcessing();
                     break;
                 case RecorderState.Idle:
-                case RecorderState.Error:
-                    // Idle and Error both end the session: the hook is removed and the
+                case RecorderState.Failed:
+                    // Idle and Failed both end the session: the hook is removed and the
                     // toolbar-dismissed flag is cleared for the next session.
                     CloseProcessing();
                     RestoreAreaFrame();
@@ -229,8 +229,7 @@ public partial class MainWindow : Window
 
     private void ShowProcessing()
     {
-        // Processing and Uploading both call this, so the window is created once and kept across
-        // both states.
+        // The window is created once and kept until the session ends.
         if (_processing is not null)
         {
             return;
@@ -373,7 +372,7 @@ public partial class MainWindow : Window
             }
             // The size can be changed only outside a session, so a running recording keeps its
             // area.
-            _areaInfo?.SetShape(shape, monitor, canResize: !_viewModel.IsSessionActive);
+            _areaInfo?.SetShape(shape, monitor, editable: !_viewModel.IsSessionActive);
         });
     }
 

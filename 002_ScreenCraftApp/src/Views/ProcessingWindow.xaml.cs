@@ -6,14 +6,14 @@ using ScreenCraft.App.ViewModels;
 namespace ScreenCraft.App.Views;
 
 /// <summary>
-/// Jendela yang tampil selama pascapemrosesan & upload berjalan: lama waktu berjalan
+/// Jendela yang tampil selama pascapemrosesan berjalan: lama waktu berjalan
 /// sejak jendela muncul. Ditutup oleh MainWindow setelah pemrosesan selesai atau gagal.
 /// </summary>
 public partial class ProcessingWindow : Window
 {
     /// <summary>
     /// Time is measured from construction, so the count starts when the window is created, not when
-    /// the recorder entered Processing.
+    /// the recorder entered PostProcessing.
     /// </summary>
     private readonly Stopwatch _clock = Stopwatch.StartNew();
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(500) };

@@ -1,0 +1,10 @@
+namespace ScreenCraft.App.Services;
+
+public enum AnnotationTool
+{
+    None,
+    Text,
+    Arrow,
+    Box,
+    Image,
+}

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ScreenCraft.App.Views;
+
+public sealed class SplashWindow : Window
+{
+}

@@ -1,16 +1,142 @@
+using System.Diagnostics;
 using ScreenCraft.Core.Models;
+using ScreenCraft.Core.Storage;
 
 namespace ScreenCraft.Core.Composition;
 
+/// <summary>
+/// Emits frames at a constant rate on its own thread, because ffmpeg's raw video pipe has no
+/// timestamps: every tick must produce exactly one frame, repeating the last capture when no new one
+/// came. Ticks are scheduled on the recording clock (<see cref="Elapsed"/>), which freezes while
+/// paused.
+/// </summary>
 public sealed class FramePacer(int fps, int width, int height, Func<FrameBuffer, bool> grab, Action<FrameBuffer> write) : IDisposable
 {
-    public TimeSpan Elapsed => throw new NotImplementedException();
-    public long FramesEmitted => throw new NotImplementedException();
-    public long DuplicatedFrames => throw new NotImplementedException();
-    public long LaggedFrames => throw new NotImplementedException();
-    public void Start() => throw new NotImplementedException();
-    public void Pause() => throw new NotImplementedException();
-    public void Resume() => throw new NotImplementedException();
-    public void Stop() => throw new NotImplementedException();
-    public void Dispose() => throw new NotImplementedException();
+    /// <summary>
+    /// The clean capture. It is kept apart from <see cref="_output"/> because write draws overlays
+    /// into its buffer in place, and a repeated frame must not get them drawn twice.
+    /// </summary>
+    private readonly FrameBuffer _captured = new(width, height);
+    private readonly FrameBuffer _output = new(width, height);
+    private readonly Stopwatch _clock = new();
+    private readonly object _gate = new();
+    private readonly ManualResetEventSlim _running = new(true);
+    private TimeSpan _pausedTotal;
+    private TimeSpan? _pausedAt;
+    private Thread? _thread;
+    private volatile bool _stopping;
+    private long _framesEmitted;
+    private long _duplicatedFrames;
+    private long _laggedFrames;
+
+    /// <summary>Wall time since Start minus paused time; frozen while paused.</summary>
+    public TimeSpan Elapsed
+    {
+        get
+        {
+            lock (_gate)
+            {
+                return (_pausedAt ?? _clock.Elapsed) - _pausedTotal;
+            }
+        }
+    }
+
+    public long FramesEmitted => Interlocked.Read(ref _framesEmitted);
+
+    /// <summary>Ticks where grab had no frame, so the previous one (or black before the first) was repeated.</summary>
+    public long DuplicatedFrames => Interlocked.Read(ref _duplicatedFrames);
+
+    /// <summary>Ticks skipped without emitting because the thread fell behind by whole ticks.</summary>
+    public long LaggedFrames => Interlocked.Read(ref _laggedFrames);
+
+    public void Start()
+    {
+        _clock.Start();
+        _thread = new Thread(Run)
+        {
+            IsBackground = true,
+            Name = "ScreenCraft frame pacer",
+            Priority = ThreadPriority.AboveNormal,
+        };
+        _thread.Start();
+    }
+
+    public void Pause()
+    {
+        lock (_gate)
+        {
+            if (_pausedAt is not null) return;
+            _pausedAt = _clock.Elapsed;
+            _running.Reset();
+        }
+    }
+
+    public void Resume()
+    {
+        lock (_gate)
+        {
+            if (_pausedAt is not { } pausedAt) return;
+            _pausedTotal += _clock.Elapsed - pausedAt;
+            _pausedAt = null;
+            _running.Set();
+        }
+    }
+
+    public void Stop()
+    {
+        _stopping = true;
+        // Wakes a paused thread so it can see the stop flag.
+        _running.Set();
+        _thread?.Join();
+        _thread = null;
+    }
+
+    public void Dispose() => Stop();
+
+    private void Run()
+    {
+        long tick = 0;
+        try
+        {
+            while (!_stopping)
+            {
+                _running.Wait();
+                if (_stopping) break;
+
+                TimeSpan now = Elapsed;
+                TimeSpan due = TickTime(tick);
+                if (now < due)
+                {
+                    // Sleep overshoot only delays this tick; the schedule is absolute, so it never
+                    // drifts. The last 2 ms are yielded instead, since Sleep(1) can take far longer.
+                    if (due - now > TimeSpan.FromMilliseconds(2)) Thread.Sleep(1);
+                    else Thread.Yield();
+                    continue;
+                }
+
+                long latest = now.Ticks * fps / TimeSpan.TicksPerSecond;
+                if (latest > tick)
+                {
+                    Interlocked.Add(ref _laggedFrames, latest - tick);
+                    tick = latest;
+                }
+
+                // Before the first capture _captured is still cleared, so black frames keep the rate.
+                if (!grab(_captured)) Interlocked.Increment(ref _duplicatedFrames);
+                _output.CopyFrom(_captured);
+                _output.Timestamp = TickTime(tick);
+                write(_output);
+                Interlocked.Increment(ref _framesEmitted);
+                tick++;
+            }
+        }
+        catch (Exception ex)
+        {
+            // A broken ffmpeg pipe must not take the process down with an unhandled thread
+            // exception; the controller learns about it from ffmpeg's exit code on stop.
+            DiagLog.Write("pacer: stopped by exception: " + ex);
+        }
+    }
+
+    private TimeSpan TickTime(long tick) => TimeSpan.FromTicks(tick * TimeSpan.TicksPerSecond / fps);
 }

@@ -67,6 +67,59 @@ public sealed class AnnotationOverlayWindow : Window
     public bool HasItems => _items.Count > 0 || _mask != null;
     public bool HasMask => _mask != null;
 
+    /// <summary>
+    /// Only the canvas is rendered into the capture, so the mask outline and grip live on a
+    /// separate layer above it. Nothing on that layer is hit-testable: BeginMaskDrag tests the
+    /// grip by geometry, and every press lands on the root, whose tint (see Tool) is what makes
+    /// the window take input at all.
+    /// </summary>
+    public AnnotationOverlayWindow()
+    {
+        WindowStyle = WindowStyle.None;
+        AllowsTransparency = true;
+        Background = Brushes.Transparent;
+        Topmost = true;
+        ShowInTaskbar = false;
+        // Showing the overlay must not take focus from the toolbar or main window; BeginText
+        // activates it when typing needs the keyboard.
+        ShowActivated = false;
+        ResizeMode = ResizeMode.NoResize;
+
+        _canvas = new Canvas();
+        _maskOutline = new Rectangle
+        {
+            Stroke = Brushes.DodgerBlue,
+            StrokeThickness = 1,
+            StrokeDashArray = new DoubleCollection { 4, 3 },
+            Visibility = Visibility.Collapsed,
+        };
+        // The visible grip is smaller than the 24-DIP area BeginMaskDrag accepts, so it is easy
+        // to hit without covering much of the image.
+        _maskHandle = new Rectangle
+        {
+            Width = 12,
+            Height = 12,
+            Fill = Brushes.White,
+            Stroke = Brushes.DodgerBlue,
+            StrokeThickness = 1,
+            Visibility = Visibility.Collapsed,
+        };
+        _handleLayer = new Canvas { IsHitTestVisible = false };
+        _handleLayer.Children.Add(_maskOutline);
+        _handleLayer.Children.Add(_maskHandle);
+
+        _root = new Grid();
+        _root.Children.Add(_canvas);
+        _root.Children.Add(_handleLayer);
+        // Hooked on the root because the root is what captures the mouse during a drag. The text
+        // editor handles its own presses, so clicking inside it does not reach OnDown.
+        _root.MouseLeftButtonDown += OnDown;
+        _root.MouseMove += OnMove;
+        _root.MouseLeftButtonUp += OnUp;
+        _root.MouseWheel += OnWheel;
+        Content = _root;
+    }
+
     protected override void OnSourceInitialized(EventArgs e)
     {
         base.OnSourceInitialized(e);
@@ -131,7 +184,8 @@ public sealed class AnnotationOverlayWindow : Window
     {
         CancelEditor();
         CancelPreview();
-        // Only tracked items are removed; the mask and its handles stay on the canvas.
+        // Only tracked items are removed; the mask stays on the canvas and its handles on their
+        // layer.
         foreach (var item in _items) _canvas.Children.Remove(item);
         _items.Clear();
     }

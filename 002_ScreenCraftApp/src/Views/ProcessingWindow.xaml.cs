@@ -6,8 +6,10 @@ using ScreenCraft.App.ViewModels;
 namespace ScreenCraft.App.Views;
 
 /// <summary>
-/// Jendela yang tampil selama pascapemrosesan berjalan: lama waktu berjalan
-/// sejak jendela muncul. Ditutup oleh MainWindow setelah pemrosesan selesai atau gagal.
+/// Jendela yang tampil selama pascapemrosesan berjalan: tahap dan kemajuan dari
+/// MainViewModel (ProcessingText, ProcessingFraction, ProcessingIndeterminate) serta
+/// lama waktu berjalan sejak jendela muncul. Ditutup oleh MainWindow setelah pemrosesan
+/// selesai atau gagal.
 /// </summary>
 public partial class ProcessingWindow : Window
 {

@@ -10,8 +10,10 @@ namespace ScreenCraft.App.Views;
 /// <summary>
 /// Floating toolbar shown during screen recording. Replaces the main window
 /// (which is hidden while recording) so the user can see they're recording and
-/// has Select + Stop controls. Anchored at the bottom-center of the primary
-/// monitor; draggable via the panel background.
+/// has Select + Stop controls; opened as the toolbox before a session, the same
+/// button reads Record. Select is disabled while a session runs (the command's
+/// CanExecute). Anchored at the bottom-center of the primary monitor; draggable
+/// via the panel background.
 ///
 /// Outside any code that switches back to the main window, this window owns
 /// no other state — it just binds to the shared MainViewModel.
@@ -19,8 +21,8 @@ namespace ScreenCraft.App.Views;
 public partial class RecordingToolbarWindow : Window
 {
     /// <summary>
-    /// Shares the main view model; the close button reads ShowWindow from it to bring the main
-    /// window back.
+    /// Shares the main view model: the buttons and the stats bind to it, and the close button reads
+    /// ShowWindow from it to bring the main window back.
     /// </summary>
     public RecordingToolbarWindow(MainViewModel viewModel)
     {

@@ -62,6 +62,10 @@ public sealed class WasapiAudioSource(bool loopback, string? deviceId, float gai
     {
         _pipe = pipe;
         _clock = clock;
+        // The writer runs even when the device fails, so the pipe still carries silence: ffmpeg
+        // reads every input in step, and a silent input lets the recording go on without it.
+        _writer = new Thread(WriteLoop) { IsBackground = true, Name = loopback ? "ScreenCraft system audio" : "ScreenCraft mic" };
+        _writer.Start();
         _device = AudioDeviceEnumerator.Resolve(deviceId, loopback ? DataFlow.Render : DataFlow.Capture);
         if (_device is null)
         {
@@ -90,9 +94,6 @@ public sealed class WasapiAudioSource(bool loopback, string? deviceId, float gai
             StartError = "Perangkat audio gagal dibuka: " + ex.Message;
             return false;
         }
-
-        _writer = new Thread(WriteLoop) { IsBackground = true, Name = loopback ? "ScreenCraft system audio" : "ScreenCraft mic" };
-        _writer.Start();
         return true;
     }
 

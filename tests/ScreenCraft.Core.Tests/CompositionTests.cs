@@ -14,24 +14,27 @@ public class CompositionTests
     private const uint Red = 0xFFFF0000u;
 
     [Fact]
-    public void Pacer_EmitsAtConstantRateWithTickTimestamps()
+    public void Pacer_WritesEveryTickAfterAStalledWrite_AndStopsItsClock()
     {
         var stamps = new ConcurrentQueue<TimeSpan>();
-        using var pacer = new FramePacer(50, 4, 4, _ => true, frame => stamps.Enqueue(frame.Timestamp));
+        using var pacer = new FramePacer(30, 4, 4, _ => true, frame =>
+        {
+            // As when ffmpeg stops reading video while it opens the audio pipes.
+            if (stamps.IsEmpty) Thread.Sleep(600);
+            stamps.Enqueue(frame.Timestamp);
+        });
 
         pacer.Start();
-        Thread.Sleep(400);
+        Thread.Sleep(1000);
         pacer.Stop();
-        long emitted = pacer.FramesEmitted;
-        Thread.Sleep(60);
-        pacer.Stop();
+        TimeSpan elapsed = pacer.Elapsed;
+        Thread.Sleep(100);
 
-        Assert.InRange(emitted, 10, 30);
-        Assert.Equal(emitted, pacer.FramesEmitted);
-        Assert.Equal(0, pacer.DuplicatedFrames);
-        var ticks = stamps.Select(s => s.Ticks).ToArray();
-        Assert.All(ticks, t => Assert.Equal(0, t % TimeSpan.FromMilliseconds(20).Ticks));
-        Assert.True(ticks.Zip(ticks.Skip(1)).All(p => p.Second > p.First));
+        Assert.Equal(elapsed, pacer.Elapsed);
+        long ticksOfClock = elapsed.Ticks * 30 / TimeSpan.TicksPerSecond;
+        Assert.InRange(pacer.FramesEmitted, ticksOfClock - 1, ticksOfClock + 1);
+        Assert.Equal(Enumerable.Range(0, stamps.Count).Select(k => TimeSpan.FromTicks(k * TimeSpan.TicksPerSecond / 30)), stamps);
+        Assert.InRange(pacer.LaggedFrames, 10, ticksOfClock);
     }
 
     [Fact]

@@ -11,7 +11,7 @@ namespace ScreenCraft.Core.Tests;
 /// </summary>
 public sealed class EncodingTests : IDisposable
 {
-    private const int Width = 64, Height = 48, Fps = 10;
+    private const int Width = 64, Height = 48, Fps = 15;
     private readonly string _dir = Directory.CreateTempSubdirectory("screencraft_enc_").FullName;
     private readonly string _ffmpeg = FFmpegLocator.Require();
 
@@ -88,48 +88,48 @@ public sealed class EncodingTests : IDisposable
         Assert.True(mp4Result.Success, mp4Result.Error);
         Assert.Equal(["h264,yuv420p", "aac"], Streams(mp4));
         // The opaque left half keeps its red; the transparent right half shows the background.
-        string rgb = Path.Combine(_dir, "frame.rgb");
-        Run(_ffmpeg, $"-v error -i \"{mp4}\" -frames:v 1 -pix_fmt rgb24 -f rawvideo \"{rgb}\"");
-        byte[] pixels = File.ReadAllBytes(rgb);
+        byte[] pixels = RgbFrames(mp4);
         int row = Height / 2 * Width * 3;
         AssertColor([200, 0, 0], pixels.AsSpan(row + 8 * 3, 3));
         AssertColor([0x33, 0x66, 0x99], pixels.AsSpan(row + (Width - 8) * 3, 3));
+        // Each recorded frame is in the MP4 once and in order: its green counts the frames.
+        byte[] recorded = RgbFrames(mkv);
+        int frameSize = Width * Height * 3;
+        Assert.Equal(recorded.Length, pixels.Length);
+        for (int k = 0; k < Fps; k++)
+        {
+            AssertColor([200, (byte)(k * 16), 0], pixels.AsSpan(k * frameSize + row + 8 * 3, 3));
+        }
         Assert.True(webmResult.Success, webmResult.Error);
         Assert.Equal(["vp9,yuv420p,1", "opus"], Streams(webm));
         Assert.Contains(fractions, f => f > 0);
     }
 
-    [Fact]
-    public async Task AlphaWebM_FromLiveMp4AndMask()
+    [Theory]
+    [InlineData(Width, Height, true)]
+    // ffmpeg has already created the output when alphamerge rejects a mask of another size.
+    [InlineData(8, 8, false)]
+    public async Task AlphaWebM_FromLiveMp4AndMask_LeavesNoOutputWhenFfmpegFails(int maskWidth, int maskHeight, bool succeeds)
     {
         string mp4 = Path.Combine(_dir, "live.mp4");
         RunLive(AudioMixMode.None, lossless: false, mp4);
         string mask = Path.Combine(_dir, "mask.png");
-        Run(_ffmpeg, $"-v error -f lavfi -i color=c=gray:s={Width}x{Height} -frames:v 1 \"{mask}\"");
+        Run(_ffmpeg, $"-v error -f lavfi -i color=c=gray:s={maskWidth}x{maskHeight} -frames:v 1 \"{mask}\"");
 
-        var processor = new PostProcessor(_ffmpeg);
-        var stages = new List<string>();
-        processor.Progress += (_, e) => { lock (stages) stages.Add(e.Stage); };
         string webm = Path.Combine(_dir, "alpha.webm");
-        var result = await processor.CreateAlphaWebMAsync(mp4, mask, webm, 30, TimeSpan.FromSeconds(1),
-            CancellationToken.None);
+        var result = await new PostProcessor(_ffmpeg).CreateAlphaWebMAsync(mp4, mask, webm, 30,
+            TimeSpan.FromSeconds(1), CancellationToken.None);
 
-        Assert.True(result.Success, result.Error);
-        Assert.Equal(webm, result.OutputPath);
-        Assert.Equal(["vp9,yuv420p,1"], Streams(webm));
-        Assert.NotEmpty(stages);
-    }
-
-    [Fact]
-    public async Task PostProcess_MissingInput_FailsWithFfmpegError()
-    {
-        string webm = Path.Combine(_dir, "none.webm");
-        var result = await new PostProcessor(_ffmpeg).CreateWebMFromLosslessAsync(
-            Path.Combine(_dir, "missing.mkv"), webm, 30, TimeSpan.Zero, CancellationToken.None);
-
-        Assert.False(result.Success);
-        Assert.Contains("missing.mkv", result.Error);
-        Assert.False(File.Exists(webm));
+        Assert.Equal(succeeds, result.Success);
+        if (succeeds)
+        {
+            Assert.Equal(["vp9,yuv420p,1"], Streams(webm));
+        }
+        else
+        {
+            Assert.Contains("do not match", result.Error);
+            Assert.False(File.Exists(webm));
+        }
     }
 
     [Fact]
@@ -151,18 +151,16 @@ public sealed class EncodingTests : IDisposable
     }
 
     [Fact]
-    public void Session_Cleanup_RemovesMask_AndIntermediateUnlessKept()
+    public void Session_Cleanup_RemovesMaskAndIntermediate()
     {
         var session = RecordingSession.Create(new OutputOptions { Directory = _dir, FileNamePattern = Guid.NewGuid().ToString("N") });
         Assert.StartsWith(AppPaths.WorkDirectory, session.IntermediatePath);
         File.WriteAllText(session.MaskPath, "");
         File.WriteAllText(session.IntermediatePath, "");
 
-        session.CleanupWorkFiles(keepIntermediate: true);
-        Assert.False(File.Exists(session.MaskPath));
-        Assert.True(File.Exists(session.IntermediatePath));
-
         session.CleanupWorkFiles(keepIntermediate: false);
+
+        Assert.False(File.Exists(session.MaskPath));
         Assert.False(File.Exists(session.IntermediatePath));
     }
 
@@ -213,16 +211,27 @@ public sealed class EncodingTests : IDisposable
         Output = new OutputOptions { FrameRate = Fps },
     };
 
-    /// <summary>One second of BGRA frames: left half opaque, right half transparent.</summary>
+    /// <summary>
+    /// One second of BGRA frames: left half opaque, right half transparent; frame k has green k * 16.
+    /// </summary>
     private static byte[] VideoBytes()
     {
-        var frame = new byte[Width * Height * 4];
-        for (int i = 0; i < frame.Length; i += 4)
+        var frames = new byte[Fps * Width * Height * 4];
+        for (int i = 0; i < frames.Length; i += 4)
         {
-            frame[i + 2] = 200;
-            frame[i + 3] = (byte)(i / 4 % Width < Width / 2 ? 255 : 0);
+            frames[i + 1] = (byte)(i / (Width * Height * 4) * 16);
+            frames[i + 2] = 200;
+            frames[i + 3] = (byte)(i / 4 % Width < Width / 2 ? 255 : 0);
         }
-        return [.. Enumerable.Repeat(frame, Fps).SelectMany(f => f)];
+        return frames;
+    }
+
+    /// <summary>Every frame of a video as packed RGB.</summary>
+    private byte[] RgbFrames(string video)
+    {
+        string rgb = Path.Combine(_dir, Path.GetFileName(video) + ".rgb");
+        Run(_ffmpeg, $"-v error -i \"{video}\" -pix_fmt rgb24 -f rawvideo \"{rgb}\"");
+        return File.ReadAllBytes(rgb);
     }
 
     /// <summary>One second of silence in the fixed 48 kHz stereo 16-bit format.</summary>

@@ -10,14 +10,18 @@ namespace ScreenCraft.Core.Composition;
 /// came. Ticks are scheduled on the recording clock (<see cref="Elapsed"/>), which freezes while
 /// paused.
 /// </summary>
-public sealed class FramePacer(int fps, int width, int height, Func<FrameBuffer, bool> grab, Action<FrameBuffer> write) : IDisposable
+public sealed class FramePacer : IDisposable
 {
+    private readonly int _fps;
+    private readonly Func<FrameBuffer, bool> _grab;
+    private readonly Action<FrameBuffer> _write;
+
     /// <summary>
     /// The clean capture. It is kept apart from <see cref="_output"/> because write draws overlays
     /// into its buffer in place, and a repeated frame must not get them drawn twice.
     /// </summary>
-    private readonly FrameBuffer _captured = new(width, height);
-    private readonly FrameBuffer _output = new(width, height);
+    private readonly FrameBuffer _captured;
+    private readonly FrameBuffer _output;
     private readonly Stopwatch _clock = new();
     private readonly object _gate = new();
     private readonly ManualResetEventSlim _running = new(true);
@@ -29,7 +33,16 @@ public sealed class FramePacer(int fps, int width, int height, Func<FrameBuffer,
     private long _duplicatedFrames;
     private long _laggedFrames;
 
-    /// <summary>Wall time since Start minus paused time; frozen while paused.</summary>
+    public FramePacer(int fps, int width, int height, Func<FrameBuffer, bool> grab, Action<FrameBuffer> write)
+    {
+        _fps = fps;
+        _grab = grab;
+        _write = write;
+        _captured = new FrameBuffer(width, height);
+        _output = new FrameBuffer(width, height);
+    }
+
+    /// <summary>Wall time since Start minus paused time; frozen while paused and after Stop.</summary>
     public TimeSpan Elapsed
     {
         get
@@ -46,7 +59,10 @@ public sealed class FramePacer(int fps, int width, int height, Func<FrameBuffer,
     /// <summary>Ticks where grab had no frame, so the previous one (or black before the first) was repeated.</summary>
     public long DuplicatedFrames => Interlocked.Read(ref _duplicatedFrames);
 
-    /// <summary>Ticks skipped without emitting because the thread fell behind by whole ticks.</summary>
+    /// <summary>
+    /// Ticks emitted a whole tick or more after they were due; they are written back to back, so
+    /// the file keeps one frame per tick of the clock.
+    /// </summary>
     public long LaggedFrames => Interlocked.Read(ref _laggedFrames);
 
     public void Start()
@@ -85,6 +101,10 @@ public sealed class FramePacer(int fps, int width, int height, Func<FrameBuffer,
     public void Stop()
     {
         _stopping = true;
+        lock (_gate)
+        {
+            _clock.Stop();
+        }
         // Wakes a paused thread so it can see the stop flag.
         _running.Set();
         _thread?.Join();
@@ -114,18 +134,13 @@ public sealed class FramePacer(int fps, int width, int height, Func<FrameBuffer,
                     continue;
                 }
 
-                long latest = now.Ticks * fps / TimeSpan.TicksPerSecond;
-                if (latest > tick)
-                {
-                    Interlocked.Add(ref _laggedFrames, latest - tick);
-                    tick = latest;
-                }
+                if (now >= TickTime(tick + 1)) Interlocked.Increment(ref _laggedFrames);
 
                 // Before the first capture _captured is still cleared, so black frames keep the rate.
-                if (!grab(_captured)) Interlocked.Increment(ref _duplicatedFrames);
+                if (!_grab(_captured)) Interlocked.Increment(ref _duplicatedFrames);
                 _output.CopyFrom(_captured);
                 _output.Timestamp = TickTime(tick);
-                write(_output);
+                _write(_output);
                 Interlocked.Increment(ref _framesEmitted);
                 tick++;
             }
@@ -138,5 +153,5 @@ public sealed class FramePacer(int fps, int width, int height, Func<FrameBuffer,
         }
     }
 
-    private TimeSpan TickTime(long tick) => TimeSpan.FromTicks(tick * TimeSpan.TicksPerSecond / fps);
+    private TimeSpan TickTime(long tick) => TimeSpan.FromTicks(tick * TimeSpan.TicksPerSecond / _fps);
 }

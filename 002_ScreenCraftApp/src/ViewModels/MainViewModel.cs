@@ -1828,6 +1828,13 @@ public sealed class MainViewModel : ViewModelBase, IAsyncDisposable
             await ShowCountdown(Settings.CountdownSeconds);
         }
 
+        // The frame's outline lies partly inside the area, so it is hidden before the first frame
+        // when the user keeps it out of the result; Idle or Failed shows it again.
+        if (HideAreaFrame is not null)
+        {
+            await HideAreaFrame();
+        }
+
         try
         {
             // If start fails, the window is shown again and the webcam and preview are restored,
@@ -1839,6 +1846,7 @@ public sealed class MainViewModel : ViewModelBase, IAsyncDisposable
             StatusText = "Gagal memulai";
             Warnings.Add(error.Message);
             ShowWindow?.Invoke();
+            ShowAreaFrame?.Invoke();
             SyncWebcamPreview();
             SchedulePreview(immediate: true);
         }

@@ -30,10 +30,16 @@ public sealed class RecordingFinishedEventArgs : EventArgs
 }
 
 /// <summary>Fraction null artinya progres tidak diketahui (tampilkan indeterminate).</summary>
-public sealed class PostProgressEventArgs(string stage, double? fraction) : EventArgs
+public sealed class PostProgressEventArgs : EventArgs
 {
-    public string Stage { get; } = stage;
-    public double? Fraction { get; } = fraction;
+    public string Stage { get; }
+    public double? Fraction { get; }
+
+    public PostProgressEventArgs(string stage, double? fraction)
+    {
+        Stage = stage;
+        Fraction = fraction;
+    }
 }
 
 public sealed record RecordingStats(

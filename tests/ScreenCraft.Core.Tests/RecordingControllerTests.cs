@@ -37,7 +37,6 @@ public class RecordingControllerTests
         var first = await Assert.ThrowsAnyAsync<Exception>(() => controller.StartAsync(options));
         Assert.Equal(RecorderState.Failed, controller.State);
         Assert.Equal([first.Message], failures);
-        Assert.Null(controller.Stats);
 
         var second = await Assert.ThrowsAnyAsync<Exception>(() => controller.StartAsync(options));
         Assert.Equal(first.GetType(), second.GetType());

@@ -42,6 +42,7 @@ public class SettingsAndOptionsTests
         { "Monitor", new RecordingOptions { TargetKind = CaptureTargetKind.Monitor } },
         { "Window", new RecordingOptions { TargetKind = CaptureTargetKind.Window } },
         { "Region", new RecordingOptions { TargetKind = CaptureTargetKind.Region } },
+        { "FrameRate", WithOutput(o => o.FrameRate = 0) },
         { "FrameRate", WithOutput(o => o.FrameRate = 241) },
         { "format", WithOutput(o => o.WriteMp4 = false) },
     };
@@ -64,6 +65,8 @@ public class SettingsAndOptionsTests
     {
         var error = Assert.Throws<InvalidOperationException>(options.Validate);
         Assert.Contains(expected, error.Message);
-        WithOutput(_ => { }).Validate();
     }
+
+    [Fact]
+    public void Validate_AcceptsTheOptionsTheRowsStartFrom() => WithOutput(_ => { }).Validate();
 }

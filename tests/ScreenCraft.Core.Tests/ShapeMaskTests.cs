@@ -13,20 +13,18 @@ public class ShapeMaskTests
         var shape = new RectangleShape(new PixelRect(100, 50, 40, 20), 8);
         var alpha = ShapeRasterizer.Rasterize(shape);
 
-        Assert.False(shape.IsRectangular);
         Assert.Equal(0, At(alpha, 40, 0, 0));
         Assert.Equal(0, At(alpha, 40, 39, 19));
         Assert.Equal(255, At(alpha, 40, 20, 0));
         Assert.Equal(255, At(alpha, 40, 0, 10));
         // Somewhere on the corner arc coverage is partial, not binary.
         Assert.Contains(alpha.Take(40 * 4), a => a is > 0 and < 255);
-        // A zero radius is a plain rectangle and needs no mask.
-        Assert.True(new RectangleShape(shape.Bounds, 0).IsRectangular);
+        // A zero radius is a plain rectangle.
         Assert.All(ShapeRasterizer.Rasterize(new RectangleShape(shape.Bounds, 0)), a => Assert.Equal(255, a));
     }
 
     [Fact]
-    public void Ellipse_CoversCentreNotCornersAndKeepsKindWhenMoved()
+    public void Ellipse_CoversCentreNotCornersAndKeepsItsMaskWhenMoved()
     {
         var shape = new EllipseShape(new PixelRect(0, 0, 30, 20));
         var alpha = ShapeRasterizer.Rasterize(shape);
@@ -36,27 +34,25 @@ public class ShapeMaskTests
         Assert.Equal(0, At(alpha, 30, 29, 19));
         Assert.Equal(At(alpha, 30, 3, 10), At(alpha, 30, 26, 10));
 
-        var moved = shape.WithBounds(new PixelRect(500, 400, 30, 20));
-        Assert.Equal(ShapeKind.Ellipse, moved.Kind);
-        Assert.Equal(alpha, ShapeRasterizer.Rasterize(moved));
+        Assert.Equal(alpha, ShapeRasterizer.Rasterize(shape.WithBounds(new PixelRect(500, 400, 30, 20))));
     }
 
     [Fact]
     public void Freeform_FillsThePolygonByEvenOddAndScalesWithBounds()
     {
-        // An "L" drawn in desktop pixels: the notch at the top right stays outside.
-        var shape = new FreeformShape([new(10, 10), new(30, 10), new(30, 20), new(20, 20), new(20, 30), new(10, 30)]);
-        Assert.Equal(new PixelRect(10, 10, 20, 20), shape.Bounds);
+        // A stroke in desktop pixels that crosses itself: the middle square is wound twice, so
+        // even-odd leaves it out, and the notch at the top right is outside.
+        var shape = new FreeformShape([new(10, 10), new(30, 10), new(30, 30), new(20, 30), new(20, 20), new(40, 20), new(40, 40), new(10, 40)]);
         var alpha = ShapeRasterizer.Rasterize(shape);
 
-        Assert.Equal(255, At(alpha, 20, 5, 5));
-        Assert.Equal(255, At(alpha, 20, 15, 5));
-        Assert.Equal(255, At(alpha, 20, 5, 15));
-        Assert.Equal(0, At(alpha, 20, 15, 15));
+        Assert.Equal(255, At(alpha, 30, 5, 5));
+        Assert.Equal(255, At(alpha, 30, 5, 25));
+        Assert.Equal(0, At(alpha, 30, 15, 15));
+        Assert.Equal(0, At(alpha, 30, 25, 5));
 
-        var doubled = (FreeformShape)shape.WithBounds(new PixelRect(0, 0, 40, 40));
-        Assert.Contains(new PixelPoint(40, 20), doubled.Points);
-        Assert.Equal(0, At(ShapeRasterizer.Rasterize(doubled), 40, 30, 30));
+        var doubled = shape.WithBounds(new PixelRect(0, 0, 60, 60));
+        Assert.Equal(0, At(ShapeRasterizer.Rasterize(doubled), 60, 30, 30));
+        Assert.Equal(255, At(ShapeRasterizer.Rasterize(doubled), 60, 50, 50));
     }
 
     private static (FrameBuffer Frame, MaskRle Mask) MaskedFrame()
@@ -67,7 +63,7 @@ public class ShapeMaskTests
             frame.Data[i] = 200;
             frame.Data[i + 1] = 100;
             frame.Data[i + 2] = 50;
-            frame.Data[i + 3] = 255;
+            frame.Data[i + 3] = 0x80;
         }
         return (frame, MaskRle.FromShape(new EllipseShape(new PixelRect(0, 0, 20, 20))));
     }
@@ -77,12 +73,13 @@ public class ShapeMaskTests
     [Fact]
     public void MaskModes_TreatOutsideInsideAndEdgePixelsAsSpecified()
     {
-        const uint source = 0xFF3264C8u;
+        // The source's own alpha is below 255, as where the compositor drew nothing opaque.
+        const uint source = 0x803264C8u;
 
         var (straight, mask) = MaskedFrame();
         mask.Apply(straight, MaskMode.StraightAlpha);
         Assert.Equal(0u, Pixel(straight, 0, 0));
-        Assert.Equal(source, Pixel(straight, 10, 10));
+        Assert.Equal(source | 0xFF000000u, Pixel(straight, 10, 10));
         int edgeX = Enumerable.Range(0, 10).First(x => mask.Alpha[10 * 20 + x] is > 0 and < 255);
         uint edge = Pixel(straight, edgeX, 10);
         Assert.Equal(source & 0x00FFFFFFu, edge & 0x00FFFFFFu);

@@ -17,7 +17,7 @@ namespace ScreenCraft.Core.Audio;
 /// clock running fast) is trimmed. While the device delivers nothing, as loopback does while
 /// nothing plays, the writer pads silence so ffmpeg never waits on this input.
 /// </remarks>
-public sealed class WasapiAudioSource(bool loopback, string? deviceId, float gain) : IDisposable
+public sealed class WasapiAudioSource : IDisposable
 {
     private const int OutputRate = AudioOptions.SampleRate;
     private const int FrameBytes = AudioOptions.Channels * AudioOptions.BytesPerSample;
@@ -39,6 +39,9 @@ public sealed class WasapiAudioSource(bool loopback, string? deviceId, float gai
 
     private static readonly byte[] Silence = new byte[OutputRate / 10 * FrameBytes];
 
+    private readonly bool _loopback;
+    private readonly string? _deviceId;
+    private readonly float _gain;
     private readonly object _queueLock = new();
     private readonly Queue<(long StartFrame, byte[] Pcm)> _pending = new();
     private long _pendingFrames;
@@ -58,24 +61,31 @@ public sealed class WasapiAudioSource(bool loopback, string? deviceId, float gai
 
     public string? StartError { get; private set; }
 
+    public WasapiAudioSource(bool loopback, string? deviceId, float gain)
+    {
+        _loopback = loopback;
+        _deviceId = deviceId;
+        _gain = gain;
+    }
+
     public bool Start(Stream pipe, Func<TimeSpan> clock)
     {
         _pipe = pipe;
         _clock = clock;
         // The writer runs even when the device fails, so the pipe still carries silence: ffmpeg
         // reads every input in step, and a silent input lets the recording go on without it.
-        _writer = new Thread(WriteLoop) { IsBackground = true, Name = loopback ? "ScreenCraft system audio" : "ScreenCraft mic" };
+        _writer = new Thread(WriteLoop) { IsBackground = true, Name = _loopback ? "ScreenCraft system audio" : "ScreenCraft mic" };
         _writer.Start();
-        _device = AudioDeviceEnumerator.Resolve(deviceId, loopback ? DataFlow.Render : DataFlow.Capture);
+        _device = AudioDeviceEnumerator.Resolve(_deviceId, _loopback ? DataFlow.Render : DataFlow.Capture);
         if (_device is null)
         {
-            StartError = loopback ? "Perangkat output audio tidak ditemukan." : "Mikrofon tidak ditemukan.";
+            StartError = _loopback ? "Perangkat output audio tidak ditemukan." : "Mikrofon tidak ditemukan.";
             return false;
         }
 
         try
         {
-            _capture = Open(_device, loopback);
+            _capture = Open(_device, _loopback);
             _format = _capture.WaveFormat;
             if (!TryGetSampleKind(_format, out _isFloat))
             {
@@ -155,7 +165,7 @@ public sealed class WasapiAudioSource(bool loopback, string? deviceId, float gai
         {
             stereo = Resample(_resampler, stereo, (double)OutputRate / _format.SampleRate);
         }
-        byte[] pcm = ToPcm16(stereo, gain);
+        byte[] pcm = ToPcm16(stereo, _gain);
         long frames = pcm.Length / FrameBytes;
         if (frames == 0)
         {

@@ -15,11 +15,15 @@ namespace ScreenCraft.Core.Composition;
 /// Highlight and ripple colours are read as straight (not premultiplied) BGRA: the defaults, such
 /// as 0x50FFD040 "oranye ~30%", have colour channels above their alpha.
 /// </remarks>
-public sealed class FrameCompositor(RecordingOptions options, MaskRle? mask, MaskMode maskMode, Func<PixelPoint> originProvider) : IDisposable
+public sealed class FrameCompositor : IDisposable
 {
     private const int WatermarkMargin = 16;
     private const float RippleRingWidth = 4f;
 
+    private readonly RecordingOptions _options;
+    private readonly MaskRle? _mask;
+    private readonly MaskMode _maskMode;
+    private readonly Func<PixelPoint> _originProvider;
     private readonly object _cameraLock = new();
     private readonly object _rippleLock = new();
     private readonly List<Ripple> _ripples = [];
@@ -37,9 +41,17 @@ public sealed class FrameCompositor(RecordingOptions options, MaskRle? mask, Mas
     private uint[]? _zoomSource;
     private int[]? _zoomColumns;
 
+    public FrameCompositor(RecordingOptions options, MaskRle? mask, MaskMode maskMode, Func<PixelPoint> originProvider)
+    {
+        _options = options;
+        _mask = mask;
+        _maskMode = maskMode;
+        _originProvider = originProvider;
+    }
+
     public void Compose(FrameBuffer frame, TimeSpan timestamp)
     {
-        var cursorOptions = options.Cursor;
+        var cursorOptions = _options.Cursor;
         var pixels = MemoryMarshal.Cast<byte, uint>(frame.Data.AsSpan(0, frame.ByteLength));
         PixelPoint? origin = null;
 
@@ -47,7 +59,7 @@ public sealed class FrameCompositor(RecordingOptions options, MaskRle? mask, Mas
         (float X, float Y)? cursor = null;
         if ((cursorOptions.Highlight || cursorOptions.ZoomFollow) && NativeMethods.GetCursorPos(out var point))
         {
-            origin ??= originProvider();
+            origin ??= _originProvider();
             cursor = (point.X - origin.Value.X, point.Y - origin.Value.Y);
         }
 
@@ -59,7 +71,7 @@ public sealed class FrameCompositor(RecordingOptions options, MaskRle? mask, Mas
             ApplyZoom(frame, pixels, zoomCursor.X, zoomCursor.Y, timestamp);
         }
 
-        if (options.Webcam.Enabled)
+        if (_options.Webcam.Enabled)
         {
             DrawWebcam(frame, pixels);
         }
@@ -75,24 +87,24 @@ public sealed class FrameCompositor(RecordingOptions options, MaskRle? mask, Mas
             DropExpiredRipples(timestamp);
             if (_ripples.Count > 0)
             {
-                origin ??= originProvider();
+                origin ??= _originProvider();
                 DrawRipples(frame, pixels, origin.Value, timestamp);
             }
         }
 
-        if (options.Overlay is { } overlay)
+        if (_options.Overlay is { } overlay)
         {
             DrawImage(frame, pixels, overlay, 0, 0);
         }
 
-        if (options.Watermark is { } watermark)
+        if (_options.Watermark is { } watermark)
         {
             DrawImage(frame, pixels, watermark,
                 frame.Width - WatermarkMargin - watermark.Width,
                 frame.Height - WatermarkMargin - watermark.Height);
         }
 
-        mask?.Apply(frame, maskMode, options.Output.FlattenBackground);
+        _mask?.Apply(frame, _maskMode, _options.Output.FlattenBackground);
     }
 
     /// <summary>Copies the frame, because the webcam reuses its array for the next one.</summary>
@@ -118,8 +130,8 @@ public sealed class FrameCompositor(RecordingOptions options, MaskRle? mask, Mas
     /// <summary>Ignored when ClickRipple is off; elapsed is the recording clock at the click.</summary>
     public void OnClick(PixelPoint position, MouseButtonKind button, TimeSpan elapsed)
     {
-        if (!options.Cursor.ClickRipple) return;
-        uint color = button == MouseButtonKind.Right ? options.Cursor.RippleRightColor : options.Cursor.RippleLeftColor;
+        if (!_options.Cursor.ClickRipple) return;
+        uint color = button == MouseButtonKind.Right ? _options.Cursor.RippleRightColor : _options.Cursor.RippleLeftColor;
         lock (_rippleLock)
         {
             _ripples.Add(new Ripple(position, color, elapsed));
@@ -146,7 +158,7 @@ public sealed class FrameCompositor(RecordingOptions options, MaskRle? mask, Mas
     /// </summary>
     private void ApplyZoom(FrameBuffer frame, Span<uint> pixels, float cursorX, float cursorY, TimeSpan timestamp)
     {
-        double ease = options.Cursor.ZoomEase.TotalSeconds;
+        double ease = _options.Cursor.ZoomEase.TotalSeconds;
         if (_lastZoomTime is { } last && ease > 0)
         {
             float follow = (float)(1 - Math.Exp(-(timestamp - last).TotalSeconds / ease));
@@ -162,7 +174,7 @@ public sealed class FrameCompositor(RecordingOptions options, MaskRle? mask, Mas
 
         double progress = ease > 0 ? Math.Clamp(timestamp.TotalSeconds / ease, 0, 1) : 1;
         double smooth = progress * progress * (3 - 2 * progress);
-        float scale = (float)(1 + (Math.Max(1, options.Cursor.ZoomFactor) - 1) * smooth);
+        float scale = (float)(1 + (Math.Max(1, _options.Cursor.ZoomFactor) - 1) * smooth);
         if (scale <= 1f) return;
 
         int width = frame.Width;
@@ -213,7 +225,7 @@ public sealed class FrameCompositor(RecordingOptions options, MaskRle? mask, Mas
         lock (_cameraLock)
         {
             if (_camera is null) return;
-            var webcam = options.Webcam;
+            var webcam = _options.Webcam;
 
             int pipWidth = Math.Max(1, (int)Math.Round(frame.Width * Math.Clamp(webcam.SizeRatio, 0.05, 0.5)));
             int pipHeight = webcam.Shape == PipShape.Circle
@@ -284,7 +296,7 @@ public sealed class FrameCompositor(RecordingOptions options, MaskRle? mask, Mas
     /// </summary>
     private void DrawRipples(FrameBuffer frame, Span<uint> pixels, PixelPoint origin, TimeSpan timestamp)
     {
-        var cursorOptions = options.Cursor;
+        var cursorOptions = _options.Cursor;
         foreach (var ripple in _ripples)
         {
             // A click stamped after this frame's tick shows at its start rather than being skipped.
@@ -299,7 +311,7 @@ public sealed class FrameCompositor(RecordingOptions options, MaskRle? mask, Mas
     {
         for (int i = _ripples.Count - 1; i >= 0; i--)
         {
-            if (timestamp - _ripples[i].Start >= options.Cursor.RippleDuration) _ripples.RemoveAt(i);
+            if (timestamp - _ripples[i].Start >= _options.Cursor.RippleDuration) _ripples.RemoveAt(i);
         }
     }
 

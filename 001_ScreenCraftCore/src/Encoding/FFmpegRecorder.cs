@@ -9,11 +9,14 @@ namespace ScreenCraft.Core.Encoding;
 /// before ffmpeg starts and StartAsync returns once the video pipe is connected; the caller then
 /// writes frames and waits for each audio pipe in turn.
 /// </summary>
-public sealed class FFmpegRecorder(string ffmpeg, string args, PipeSet pipes) : IAsyncDisposable
+public sealed class FFmpegRecorder : IAsyncDisposable
 {
     private const int TailLines = 40;
     private static readonly TimeSpan ExitTimeout = TimeSpan.FromSeconds(30);
 
+    private readonly string _ffmpeg;
+    private readonly string _args;
+    private readonly PipeSet _pipes;
     private readonly Queue<string> _tail = new();
     // Cancels the connection waits still pending when the pipes close, so they end as cancelled
     // instead of faulting unobserved on a disposed pipe.
@@ -45,19 +48,26 @@ public sealed class FFmpegRecorder(string ffmpeg, string args, PipeSet pipes) : 
         }
     }
 
+    public FFmpegRecorder(string ffmpeg, string args, PipeSet pipes)
+    {
+        _ffmpeg = ffmpeg;
+        _args = args;
+        _pipes = pipes;
+    }
+
     public async Task StartAsync(CancellationToken token = default)
     {
-        (_video, _videoConnected) = Listen(pipes.Video);
-        if (pipes.Mic is not null)
+        (_video, _videoConnected) = Listen(_pipes.Video);
+        if (_pipes.Mic is not null)
         {
-            (_mic, _micConnected) = Listen(pipes.Mic);
+            (_mic, _micConnected) = Listen(_pipes.Mic);
         }
-        if (pipes.System is not null)
+        if (_pipes.System is not null)
         {
-            (_system, _systemConnected) = Listen(pipes.System);
+            (_system, _systemConnected) = Listen(_pipes.System);
         }
 
-        var psi = new ProcessStartInfo(ffmpeg, args)
+        var psi = new ProcessStartInfo(_ffmpeg, _args)
         {
             UseShellExecute = false,
             CreateNoWindow = true,

@@ -27,24 +27,34 @@ public readonly record struct SpanF(float X0, float X1);
 /// Bentuk area capture dalam piksel desktop. Span dihitung lokal terhadap Bounds (0,0 = pojok kiri
 /// atas Bounds), seperti dibaca ShapeRasterizer.
 /// </summary>
-public abstract class CaptureShape(PixelRect bounds)
+public abstract class CaptureShape
 {
-    public PixelRect Bounds { get; } = bounds;
+    public PixelRect Bounds { get; }
     public abstract ShapeKind Kind { get; }
 
     /// <summary>True bila bentuk menutup seluruh Bounds, sehingga tidak butuh mask.</summary>
     public virtual bool IsRectangular => false;
+
+    protected CaptureShape(PixelRect bounds)
+    {
+        Bounds = bounds;
+    }
 
     public abstract CaptureShape WithBounds(PixelRect bounds);
 
     public abstract void GetSpansLocal(double localY, List<SpanF> spans);
 }
 
-public sealed class RectangleShape(PixelRect bounds, int cornerRadius) : CaptureShape(bounds)
+public sealed class RectangleShape : CaptureShape
 {
-    public int CornerRadius { get; } = Math.Max(0, cornerRadius);
+    public int CornerRadius { get; }
     public override ShapeKind Kind => ShapeKind.Rectangle;
     public override bool IsRectangular => CornerRadius == 0;
+
+    public RectangleShape(PixelRect bounds, int cornerRadius) : base(bounds)
+    {
+        CornerRadius = Math.Max(0, cornerRadius);
+    }
 
     public override CaptureShape WithBounds(PixelRect bounds) => new RectangleShape(bounds, CornerRadius);
 
@@ -68,9 +78,13 @@ public sealed class RectangleShape(PixelRect bounds, int cornerRadius) : Capture
     }
 }
 
-public sealed class EllipseShape(PixelRect bounds) : CaptureShape(bounds)
+public sealed class EllipseShape : CaptureShape
 {
     public override ShapeKind Kind => ShapeKind.Ellipse;
+
+    public EllipseShape(PixelRect bounds) : base(bounds)
+    {
+    }
 
     public override CaptureShape WithBounds(PixelRect bounds) => new EllipseShape(bounds);
 

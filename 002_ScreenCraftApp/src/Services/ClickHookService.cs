@@ -6,10 +6,16 @@ using ScreenCraft.Core.Storage;
 namespace ScreenCraft.App.Services;
 
 /// <summary>Position is in desktop physical pixels.</summary>
-public sealed class MouseClickEventArgs(PixelPoint position, MouseButtonKind button) : EventArgs
+public sealed class MouseClickEventArgs : EventArgs
 {
-    public PixelPoint Position { get; } = position;
-    public MouseButtonKind Button { get; } = button;
+    public PixelPoint Position { get; }
+    public MouseButtonKind Button { get; }
+
+    public MouseClickEventArgs(PixelPoint position, MouseButtonKind button)
+    {
+        Position = position;
+        Button = button;
+    }
 }
 
 /// <summary>
@@ -41,16 +47,22 @@ public sealed class ClickHookService : IDisposable
     public void Install()
     {
         if (_hook != 0)
+        {
             return;
+        }
         _hook = SetWindowsHookEx(WH_MOUSE_LL, _proc, GetModuleHandle(null), 0);
         if (_hook == 0)
-            DiagLog.Write($"click hook: SetWindowsHookEx gagal ({Marshal.GetLastWin32Error()})");
+        {
+            DiagLog.Write($"click hook: SetWindowsHookEx failed ({Marshal.GetLastWin32Error()})");
+        }
     }
 
     public void Uninstall()
     {
         if (_hook == 0)
+        {
             return;
+        }
         UnhookWindowsHookEx(_hook);
         _hook = 0;
     }

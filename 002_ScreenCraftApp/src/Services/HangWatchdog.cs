@@ -16,7 +16,9 @@ public static class HangWatchdog
     public static void Start(Dispatcher dispatcher)
     {
         if (_thread is not null)
+        {
             return;
+        }
         // Background, so it never keeps the process alive.
         _thread = new Thread(() => Watch(dispatcher)) { IsBackground = true, Name = "UI hang watchdog" };
         _thread.Start();
@@ -37,11 +39,11 @@ public static class HangWatchdog
             if (hungSince == 0 && silentMs >= HangMs)
             {
                 hungSince = answered;
-                DiagLog.Write($"ui: tidak merespons selama {silentMs / 1000} detik");
+                DiagLog.Write($"ui: not responding for {silentMs / 1000} s");
             }
             else if (hungSince != 0 && silentMs < HangMs)
             {
-                DiagLog.Write($"ui: merespons lagi setelah {(answered - hungSince) / 1000} detik");
+                DiagLog.Write($"ui: responding again after {(answered - hungSince) / 1000} s");
                 hungSince = 0;
             }
         }

@@ -47,12 +47,26 @@ public static class HotkeyFormatter
     public static string Describe(HotkeyBinding binding, string separator)
     {
         if (!binding.Enabled || binding.Key == 0)
+        {
             return "Nonaktif";
+        }
         var parts = new List<string>();
-        if ((binding.Modifiers & 0x2) != 0) parts.Add("Ctrl");
-        if ((binding.Modifiers & 0x1) != 0) parts.Add("Alt");
-        if ((binding.Modifiers & 0x4) != 0) parts.Add("Shift");
-        if ((binding.Modifiers & 0x8) != 0) parts.Add("Win");
+        if ((binding.Modifiers & 0x2) != 0)
+        {
+            parts.Add("Ctrl");
+        }
+        if ((binding.Modifiers & 0x1) != 0)
+        {
+            parts.Add("Alt");
+        }
+        if ((binding.Modifiers & 0x4) != 0)
+        {
+            parts.Add("Shift");
+        }
+        if ((binding.Modifiers & 0x8) != 0)
+        {
+            parts.Add("Win");
+        }
         parts.Add(KeyName(binding.Key));
         return string.Join(separator, parts);
     }
@@ -98,18 +112,26 @@ public sealed class HotkeyService : IDisposable
     public void Register(string id, HotkeyBinding binding, Action action)
     {
         if (!binding.Enabled || binding.Key == 0)
+        {
             return;
+        }
         int nativeId = _nextId++;
         if (RegisterHotKey(_hwnd, nativeId, binding.Modifiers | MOD_NOREPEAT, binding.Key))
+        {
             _actions[nativeId] = action;
+        }
         else
+        {
             _failed.Add(id);
+        }
     }
 
     public void UnregisterAll()
     {
         foreach (int nativeId in _actions.Keys)
+        {
             UnregisterHotKey(_hwnd, nativeId);
+        }
         _actions.Clear();
         _failed.Clear();
     }

@@ -53,7 +53,9 @@ public sealed class WebcamPreview : IDisposable
         {
             StopSource();
             if (_disposed)
+            {
                 return;
+            }
             var source = new WebcamSource();
             int generation = ++_generation;
             // Kept even when the start fails, so StopSource releases whatever it opened.
@@ -64,7 +66,9 @@ public sealed class WebcamPreview : IDisposable
             _running = started;
             // Dispose ran while the camera was starting and left the source to us.
             if (_disposed)
+            {
                 StopSource();
+            }
         }
         finally
         {
@@ -91,7 +95,9 @@ public sealed class WebcamPreview : IDisposable
         _disposed = true;
         // When a start or stop holds the gate, it sees _disposed (or stops anyway) itself.
         if (!_gate.Wait(0))
+        {
             return;
+        }
         try
         {
             StopSource();
@@ -106,7 +112,9 @@ public sealed class WebcamPreview : IDisposable
     private void StopSource()
     {
         if (_source is null)
+        {
             return;
+        }
         _generation++;
         _running = false;
         _source.Dispose();
@@ -119,15 +127,21 @@ public sealed class WebcamPreview : IDisposable
     {
         long now = Environment.TickCount64;
         if (now - _lastFrameAt < FrameIntervalMs)
+        {
             return;
+        }
         // Skipped while the UI thread hasn't taken the previous frame, so a busy UI is never
         // flooded.
         if (Interlocked.CompareExchange(ref _framePending, 1, 0) != 0)
+        {
             return;
+        }
         _lastFrameAt = now;
         int length = stride * height;
         if (_frameCopy is null || _frameCopy.Length < length)
+        {
             _frameCopy = new byte[length];
+        }
         Buffer.BlockCopy(pixels, 0, _frameCopy, 0, length);
         _dispatcher.BeginInvoke(new Action(() => ShowFrame(generation, width, height, stride)));
     }
@@ -137,7 +151,9 @@ public sealed class WebcamPreview : IDisposable
         try
         {
             if (generation != _generation)
+            {
                 return;
+            }
             bool created = false;
             if (_bitmap is null || _bitmapGeneration != generation
                 || _bitmap.PixelWidth != width || _bitmap.PixelHeight != height)
@@ -149,7 +165,9 @@ public sealed class WebcamPreview : IDisposable
             }
             _bitmap.WritePixels(new Int32Rect(0, 0, width, height), _frameCopy!, stride, 0);
             if (created)
+            {
                 BitmapChanged?.Invoke(_bitmap);
+            }
         }
         finally
         {

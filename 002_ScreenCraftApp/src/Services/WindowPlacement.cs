@@ -25,7 +25,9 @@ public static class WindowPlacement
     {
         var hwnd = new WindowInteropHelper(window).Handle;
         if (!SetWindowDisplayAffinity(hwnd, WDA_EXCLUDEFROMCAPTURE))
-            DiagLog.Write($"window: SetWindowDisplayAffinity gagal ({Marshal.GetLastWin32Error()}) untuk {window.GetType().Name}");
+        {
+            DiagLog.Write($"window: SetWindowDisplayAffinity failed ({Marshal.GetLastWin32Error()}) for {window.GetType().Name}");
+        }
     }
 
     /// <summary>DIP to physical pixel factor of the monitor, e.g. 1.5 at 144 DPI.</summary>

@@ -132,9 +132,18 @@ public partial class SettingsWindow : Window
             Binding.Enabled = Enabled.IsChecked == true;
             // Bits other than Ctrl/Alt/Shift (such as Win) are kept as they were.
             uint modifiers = Binding.Modifiers & ~(ModControl | ModAlt | ModShift);
-            if (Ctrl.IsChecked == true) modifiers |= ModControl;
-            if (Alt.IsChecked == true) modifiers |= ModAlt;
-            if (Shift.IsChecked == true) modifiers |= ModShift;
+            if (Ctrl.IsChecked == true)
+            {
+                modifiers |= ModControl;
+            }
+            if (Alt.IsChecked == true)
+            {
+                modifiers |= ModAlt;
+            }
+            if (Shift.IsChecked == true)
+            {
+                modifiers |= ModShift;
+            }
             Binding.Modifiers = modifiers;
             if (Key.SelectedIndex >= 0)
             {

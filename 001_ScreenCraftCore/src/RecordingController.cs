@@ -30,6 +30,7 @@ public sealed class RecordingController : IAsyncDisposable
     private bool _targetLost;
     private bool _disposed;
     private readonly List<string> _warnings = [];
+    private readonly object _stopGate = new();
     private string _encoder = "libx264";
     private TimeSpan _finalDuration;
 
@@ -308,8 +309,20 @@ public sealed class RecordingController : IAsyncDisposable
         _targetLost = true;
         _warnings.Add("Target capture ditutup; rekaman dihentikan otomatis.");
         // Stopping is pushed to the thread pool and not awaited. The capture event handler returns
-        // at once, while StopAsync disposes that same capture and may block for up to 5 s.
-        _ = Task.Run(() => StopAsync());
+        // at once, while StopAsync disposes that same capture and may block for up to 5 s. A stop
+        // that throws ends Failed after cleanup, as a failed start does, so the next start runs.
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                await StopAsync();
+            }
+            catch (Exception ex)
+            {
+                await CleanupAsync();
+                SetState(RecorderState.Failed, ex.Message);
+            }
+        });
     }
 
     // ---------------------------------------------------------------- kontrol
@@ -361,12 +374,16 @@ public sealed class RecordingController : IAsyncDisposable
 
     public async Task StopAsync()
     {
-        if (State is not (RecorderState.Recording or RecorderState.Paused))
+        lock (_stopGate)
         {
-            return;
+            if (State is not (RecorderState.Recording or RecorderState.Paused))
+            {
+                return;
+            }
+            // Setting Finalizing under the gate makes a second concurrent StopAsync call (for
+            // example from target loss) return at the guard above.
+            State = RecorderState.Finalizing;
         }
-        // Setting Finalizing first makes a second concurrent StopAsync call (for example from
-        // target loss) return at the guard above.
         SetState(RecorderState.Finalizing);
 
         var options = _options!;
@@ -609,6 +626,8 @@ public sealed class RecordingController : IAsyncDisposable
     private async Task CleanupAsync()
     {
         DiagLog.Write("cleanup: start");
+        // The pacer stops first, because its thread grabs from the capture and writes to ffmpeg.
+        _pacer?.Dispose(); _pacer = null;
         if (_capture is not null)
         {
             // The handler is unsubscribed before disposal, so a late TargetLost event cannot queue
@@ -617,7 +636,6 @@ public sealed class RecordingController : IAsyncDisposable
             _capture.Dispose();
             _capture = null;
         }
-        _pacer?.Dispose(); _pacer = null;
         DiagLog.Write("cleanup: webcam");
         _webcam?.Dispose(); _webcam = null;
         DiagLog.Write("cleanup: mic");

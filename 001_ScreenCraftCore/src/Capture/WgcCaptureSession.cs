@@ -34,6 +34,11 @@ public sealed class WgcCaptureSession : IDisposable
     /// TryCopyLatest reads from another.
     /// </summary>
     private readonly object _frameLock = new();
+
+    /// <summary>
+    /// Held while a frame callback uses the staging texture, so Dispose cannot release it mid-copy.
+    /// </summary>
+    private readonly object _stagingLock = new();
     private readonly FrameBuffer _latest;
     private SizeInt32 _lastPoolSize;
     private bool _hasFrame;
@@ -202,7 +207,14 @@ public sealed class WgcCaptureSession : IDisposable
 
             // The frame is processed before any Recreate, while its surface still belongs to the
             // current pool.
-            ProcessFrame(frame);
+            lock (_stagingLock)
+            {
+                if (_disposed)
+                {
+                    return;
+                }
+                ProcessFrame(frame);
+            }
 
             // Recreating the pool inside the arrival handler lets the capture follow
             // mid-capture window/monitor resizes.
@@ -388,8 +400,12 @@ public sealed class WgcCaptureSession : IDisposable
         _session = null;
 
         Storage.DiagLog.Write("wgc: staging dispose");
-        _staging?.Dispose();
-        _staging = null;
+        // Waits for a callback that is still copying; later callbacks see _disposed and return.
+        lock (_stagingLock)
+        {
+            _staging?.Dispose();
+            _staging = null;
+        }
         Storage.DiagLog.Write("wgc: dispose done");
 
         _stagingWidth = 0;

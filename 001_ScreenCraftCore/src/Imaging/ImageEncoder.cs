@@ -17,7 +17,7 @@ public static class ImageEncoder
     public static void Save(FrameBuffer frame, string path, ImageFormat format, int jpegQuality = 92, uint flattenBgra = 0xFF000000)
     {
         // A bare filename has no directory part, so the current directory is used.
-        Directory.CreateDirectory(Path.GetDirectoryName(path) ?? ".");
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)) ?? ".");
         if (format == ImageFormat.Jpeg)
             SaveJpeg(frame, path, jpegQuality, flattenBgra);
         else
@@ -113,7 +113,7 @@ public static class ImageEncoder
     /// </summary>
     public static void SaveAlphaMask(byte[] alpha, int width, int height, string path)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(path) ?? ".");
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)) ?? ".");
         using var bitmap = new Bitmap(width, height, PixelFormat.Format32bppRgb);
         var data = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
         try

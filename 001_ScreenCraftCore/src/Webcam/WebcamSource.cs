@@ -56,6 +56,10 @@ public sealed class WebcamSource : IDisposable
     /// </summary>
     public async Task<bool> StartAsync(string? deviceId, Action<byte[], int, int, int> onFrame)
     {
+        // A repeated start releases the camera and reader of the previous one first.
+        Stop();
+        _capture?.Dispose();
+        _capture = null;
         _onFrame = onFrame;
 
         try
@@ -104,6 +108,7 @@ public sealed class WebcamSource : IDisposable
             if (status != MediaFrameReaderStartStatus.Success)
             {
                 StartError = $"Kamera tidak bisa dimulai ({status}).";
+                Stop();
                 return false;
             }
             return true;

@@ -1165,6 +1165,8 @@ public sealed class MainViewModel : ViewModelBase, IAsyncDisposable
         if (!CanStart)
         {
             _previewImage = null;
+            // The cancelled capture returns without clearing this, so it is cleared here.
+            PreviewLoading = false;
             PreviewMessage = "Pilih target untuk melihat pratinjau.";
             Raise(nameof(PreviewImage));
             Raise(nameof(HasPreview));

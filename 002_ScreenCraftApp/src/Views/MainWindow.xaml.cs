@@ -186,10 +186,9 @@ public partial class MainWindow : Window
                         {
                             ShowToolbar();
                         }
-                        if (IsVisible)
-                        {
-                            HideToTray(); // aplikasi rekam hanya berjalan di tray
-                        }
+                        // Also when the capture flow or toolbox mode already hid the window,
+                        // so the tray shows the recording state.
+                        HideToTray(); // aplikasi rekam hanya berjalan di tray
                     }
                     break;
                 case RecorderState.Finalizing:

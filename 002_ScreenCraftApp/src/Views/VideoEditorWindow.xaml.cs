@@ -198,8 +198,8 @@ public partial class VideoEditorWindow : Window
         var start = _start;
         var length = _end - _start;
         // A tolerance of 10 ms counts a range that is practically the whole file as untrimmed, so
-        // no -ss or -t is passed.
-        var trimmed = start > 0.01 || (_duration > 0 && _end < _duration - 0.01);
+        // no -ss or -t is passed. With an unknown length the end was set by the user, so it trims.
+        var trimmed = start > 0.01 || _duration <= 0 || _end < _duration - 0.01;
 
         try
         {

@@ -503,8 +503,7 @@ public sealed class MainViewModel : ViewModelBase, IAsyncDisposable
     /// </summary>
     private void ApplyAudioMode(bool mic, bool system)
     {
-        AudioOptions audio = Settings.Audio;
-        audio.Mode = (mic, system) switch
+        Settings.Audio.Mode = (mic, system) switch
         {
             (true, true) => Settings.Audio.Mode == AudioMixMode.SeparateTracks
                 ? AudioMixMode.SeparateTracks
@@ -1199,7 +1198,7 @@ public sealed class MainViewModel : ViewModelBase, IAsyncDisposable
                     await Task.Delay(250, cts.Token);
                 }
 
-                PreviewResult result = PreviewService.Capture(options, maxWidth: 1100);
+                PreviewResult result = PreviewService.Capture(options, maxWidth: PreviewService.DefaultMaxWidth);
                 BitmapSource bitmap = WpfImaging.ToBitmapSource(result.Frame);
 
                 // This check runs after the capture and before dispatching. Moving it earlier
@@ -1351,8 +1350,7 @@ public sealed class MainViewModel : ViewModelBase, IAsyncDisposable
         POINT point;
         if (HasPreview && !_targetBounds.IsEmpty && NativeMethods.GetCursorPos(out point))
         {
-            PixelPoint logical = new(point.X, point.Y);
-            if (_targetBounds.Contains(logical))
+            if (_targetBounds.Contains(new PixelPoint(point.X, point.Y)))
             {
                 visible = true;
                 _cursorLeft = (point.X - _targetBounds.Left) * PreviewScale;

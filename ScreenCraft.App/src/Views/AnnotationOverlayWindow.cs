@@ -25,7 +25,7 @@ public sealed class AnnotationOverlayWindow : Window
     private double _scale = 1.0;
     private PixelRect _bounds;
     private Shape? _preview;
-    private Point _arrowStart;
+    private Point _shapeStart;
 
     // Resizable/movable mask image (drawn onto the overlay before capture).
     private readonly Canvas _handleLayer;
@@ -204,7 +204,7 @@ public sealed class AnnotationOverlayWindow : Window
         if (_tool is AnnotationTool.Arrow or AnnotationTool.Box)
         {
             CommitEditor();
-            _arrowStart = point;
+            _shapeStart = point;
             var ink = NewInkBrush();
             _preview = _tool == AnnotationTool.Arrow
                 ? new Path
@@ -257,15 +257,15 @@ public sealed class AnnotationOverlayWindow : Window
     {
         if (shape is Path path)
         {
-            path.Data = ArrowGeometry(_arrowStart, end, path.StrokeThickness);
+            path.Data = ArrowGeometry(_shapeStart, end, path.StrokeThickness);
             return;
         }
-        var left = Math.Min(_arrowStart.X, end.X);
-        var top = Math.Min(_arrowStart.Y, end.Y);
+        var left = Math.Min(_shapeStart.X, end.X);
+        var top = Math.Min(_shapeStart.Y, end.Y);
         Canvas.SetLeft(shape, left);
         Canvas.SetTop(shape, top);
-        shape.Width = Math.Abs(end.X - _arrowStart.X);
-        shape.Height = Math.Abs(end.Y - _arrowStart.Y);
+        shape.Width = Math.Abs(end.X - _shapeStart.X);
+        shape.Height = Math.Abs(end.Y - _shapeStart.Y);
     }
 
     private void OnUp(object sender, MouseButtonEventArgs e)
@@ -285,8 +285,8 @@ public sealed class AnnotationOverlayWindow : Window
         // A box needs at least 6 DIPs on both axes, an arrow a length of 8, so a click or a
         // degenerate shape is not kept.
         var moved = shape is Rectangle
-            ? Math.Abs(end.X - _arrowStart.X) >= 6 && Math.Abs(end.Y - _arrowStart.Y) >= 6
-            : (end - _arrowStart).Length >= 8;
+            ? Math.Abs(end.X - _shapeStart.X) >= 6 && Math.Abs(end.Y - _shapeStart.Y) >= 6
+            : (end - _shapeStart).Length >= 8;
         if (!moved)
         {
             // A plain click is not an arrow.

@@ -137,7 +137,7 @@ public partial class AreaInfoWindow : Window
         int gap = (int)(14 * scale);
         // Vertical placement starts level with the selection's top edge and is clamped into the
         // work area further down.
-        int left = _shapeBounds.Top;
+        int top = _shapeBounds.Top;
         int proposed = _shapeBounds.Right + gap;
         // If the panel would spill past the work area's right edge, it tries the left side of the
         // selection. If that spills too, it sits against the right edge, one gap inside. Example
@@ -151,9 +151,9 @@ public partial class AreaInfoWindow : Window
         }
         // Math.Max keeps the upper bound at least workArea.Top, so Clamp never sees min > max when
         // the panel is taller than the work area. In that case it pins to the top.
-        left = Math.Clamp(left, workArea.Top, Math.Max(workArea.Top, workArea.Bottom - height));
+        top = Math.Clamp(top, workArea.Top, Math.Max(workArea.Top, workArea.Bottom - height));
 
-        var rect = new PixelRect(proposed, left, width, height);
+        var rect = new PixelRect(proposed, top, width, height);
         // The position is computed before this check but never applied once the user has dragged
         // the panel. Only ResetPosition clears the flag.
         if (_movedByUser) return;

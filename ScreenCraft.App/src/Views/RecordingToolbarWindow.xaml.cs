@@ -38,7 +38,7 @@ public partial class RecordingToolbarWindow : Window
     protected override void OnSourceInitialized(EventArgs e)
     {
         base.OnSourceInitialized(e);
-        // CRITICAL: without SetWindowDisplayAffinity = EXCLUDE_FROM_CAPTURE
+        // CRITICAL: without SetWindowDisplayAffinity = WDA_EXCLUDEFROMCAPTURE
         // the recording dot would appear in the recording.
         WindowPlacement.ExcludeFromCapture(this);
     }

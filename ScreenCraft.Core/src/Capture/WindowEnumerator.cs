@@ -47,10 +47,10 @@ public static class WindowEnumerator
                 return true;
             }
 
-            long ex = NativeMethods.GetWindowLongPtr(hWnd, NativeMethods.GWL_EXSTYLE).ToInt64();
+            long exStyle = NativeMethods.GetWindowLongPtr(hWnd, NativeMethods.GWL_EXSTYLE).ToInt64();
 
             // Tool windows are excluded.
-            if ((ex & NativeMethods.WS_EX_TOOLWINDOW) != 0)
+            if ((exStyle & NativeMethods.WS_EX_TOOLWINDOW) != 0)
             {
                 return true;
             }

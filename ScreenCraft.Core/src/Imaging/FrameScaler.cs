@@ -64,9 +64,9 @@ public static class FrameScaler
                         var alpha = src[p + 3];
                         // Colour is weighted by alpha so transparent pixels, often black, add
                         // nothing to the mix.
-                        r += src[p] * alpha;
+                        b += src[p] * alpha;
                         g += src[p + 1] * alpha;
-                        b += src[p + 2] * alpha;
+                        r += src[p + 2] * alpha;
                         a += alpha;
                         count++;
                     }
@@ -79,9 +79,9 @@ public static class FrameScaler
                     dst[o] = dst[o + 1] = dst[o + 2] = dst[o + 3] = 0;
                     continue;
                 }
-                dst[o] = (byte)(r / a);
+                dst[o] = (byte)(b / a);
                 dst[o + 1] = (byte)(g / a);
-                dst[o + 2] = (byte)(b / a);
+                dst[o + 2] = (byte)(r / a);
                 // Alpha is a plain mean, e.g. four pixels with alpha 255, 255, 0, 0 give 127.
                 dst[o + 3] = (byte)(a / count);
             }

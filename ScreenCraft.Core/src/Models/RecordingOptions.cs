@@ -51,7 +51,7 @@ public sealed class WebcamOptions
     /// The highlight and ripple colours below are likewise BGRA with alpha in the top byte.
     /// </summary>
     public uint BorderColor { get; set; } = 0xFFFFFFFFu; // premultiplied BGRA putih
-    public int CornerRadius { get; set; } = 16;          // hanya untuk RoundedRect
+    public int CornerRadius { get; set; } = 16;          // hanya untuk PipShape.Rounded
 }
 
 public sealed class CursorOptions

@@ -25,7 +25,7 @@ public static class AppPaths
     /// </summary>
     private static string ResolveConfigDirectory()
     {
-        var localAppData = Path.Combine(
+        var roamingAppData = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             AppFolderName);
 
@@ -50,7 +50,7 @@ public static class AppPaths
             // Folder exe read-only atau tidak ada izin tulis — pakai AppData.
         }
 
-        return localAppData;
+        return roamingAppData;
     }
 
     /// <summary>

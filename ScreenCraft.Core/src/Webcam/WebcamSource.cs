@@ -151,7 +151,7 @@ public sealed class WebcamSource : IDisposable
                 // The pointer is valid only while buffer and reference live, so the copy stays
                 // inside these usings.
                 var plane = buffer.GetPlaneDescription(0);
-                ((IMemoryBufferByteAccess)(object)reference).GetBuffer(out byte* dataPtr, out uint capacity);
+                ((IMemoryBufferByteAccess)reference).GetBuffer(out byte* dataPtr, out uint capacity);
 
                 int stride = plane.Stride;
                 int height = plane.Height;
